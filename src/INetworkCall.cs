@@ -1,0 +1,7 @@
+namespace com.torvinex.network {
+    public interface INetworkCall {
+        NetworkCallStatus Status { get; }
+
+        void Cancel();
+    }
+}

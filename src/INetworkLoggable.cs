@@ -1,0 +1,7 @@
+namespace com.torvinex.network {
+    public interface INetworkLoggable {
+        void LogNetwork(string message);
+
+        void LogNetworkError(string message);
+    }
+}

@@ -1,0 +1,8 @@
+namespace com.torvinex.network {
+    public enum NetworkCallStatus {
+        Queued,
+        Sent,
+        Received,
+        Cancelled
+    }
+}

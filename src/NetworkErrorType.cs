@@ -1,0 +1,8 @@
+namespace com.torvinex.network {
+    public enum NetworkErrorType {
+        UNKNOWN,
+        TIMEOUT,
+        DECODE,
+        DISCONNECT
+    }
+}

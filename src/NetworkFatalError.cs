@@ -1,0 +1,4 @@
+namespace com.torvinex.network {
+    public
+        delegate void NetworkFatalError(NetworkErrorType error);
+}

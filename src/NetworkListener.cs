@@ -1,0 +1,7 @@
+namespace com.torvinex.network {
+    public interface NetworkListener {
+        void OnNetworkConnected();
+
+        void OnNetworkDisconnected();
+    }
+}

@@ -1,0 +1,7 @@
+namespace com.torvinex.network {
+    public enum NetworkState {
+        NotConnected,
+        Connecting,
+        Connected
+    }
+}
