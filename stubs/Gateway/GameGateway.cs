@@ -1,0 +1,131 @@
+// A plain stand-in for the game gateway, which can't be had here. It listens on 127.0.0.1, reads the
+// frames that NetworkCall.PrepareToSend writes, and answers every request, "ping" included, with the
+// request's tokenid, the current timestamp and the request's payload echoed (gzipped when the request
+// supportsCompression). For the tests it can also push, answer once with another GatewayStatus, and
+// not answer at all.
+// Run: dotnet run --project stubs/Gateway -- PORT
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using com.torvinex.network;
+using com.torvinex.network.proto;
+
+namespace Gateway {
+    public class GameGateway {
+        TcpListener listener;
+        List<Stream> clients = new List<Stream>();
+        HeaderExternalizer externalizer = new HeaderExternalizer();
+        int pushes;
+
+        public List<ClientServerMessageHeader> Requests = new List<ClientServerMessageHeader>();
+        // the status of the next answer only; then GW_OK again
+        public GatewayStatus nextStatus;
+        public string redirectHost = "";
+        public int redirectPort;
+        public bool silent;
+
+        public GameGateway(int port) {
+            listener = new TcpListener(IPAddress.Loopback, port);
+        }
+
+        public int Port { get { return ((IPEndPoint)listener.LocalEndpoint).Port; } }
+
+        public static void Main(string[] args) {
+            GameGateway gateway = new GameGateway(int.Parse(args[0]));
+            gateway.Start();
+            Console.WriteLine("Gateway listening on 127.0.0.1:" + gateway.Port);
+            Thread.Sleep(Timeout.Infinite);
+        }
+
+        public void Start() {
+            listener.Start();
+            new Thread(() => {
+                try {
+                    while (true) {
+                        TcpClient client = listener.AcceptTcpClient();
+                        new Thread(() => Serve(client)) { IsBackground = true }.Start();
+                    }
+                } catch (SocketException) {
+                    // stopped
+                }
+            }) { IsBackground = true }.Start();
+        }
+
+        public void Stop() {
+            listener.Stop();
+            lock (clients) {
+                clients.ForEach(client => client.Dispose());
+            }
+        }
+
+        /// <summary>
+        /// Sends the payload to every connected client, under a tokenid no call has.
+        /// </summary>
+        public void Push(byte[] payload) {
+            lock (clients) {
+                foreach (Stream client in clients) {
+                    Answer(client, new ServerClientMessageHeader { tokenid = "push-" + ++pushes }, payload);
+                }
+            }
+        }
+
+        void Serve(TcpClient client) {
+            Stream stream = client.GetStream();
+            try {
+                lock (clients) {
+                    clients.Add(stream);
+                }
+                byte[] frameLength = new byte[4];
+                while (true) {
+                    stream.ReadExactly(frameLength);
+                    byte[] body = new byte[NetworkUtils.byteArrayToInt(frameLength)];
+                    stream.ReadExactly(body);
+                    int headerLength = NetworkUtils.byteArrayToInt(body);
+                    ClientServerMessageHeader request = externalizer.Parse<ClientServerMessageHeader>(body[4..(4 + headerLength)]);
+                    byte[] payload = body[(4 + headerLength)..];
+                    lock (Requests) {
+                        Requests.Add(request);
+                    }
+                    if (silent) {
+                        continue;
+                    }
+                    var answer = new ServerClientMessageHeader { tokenid = request.tokenid, status = nextStatus, redirectHost = redirectHost, redirectPort = redirectPort };
+                    nextStatus = GatewayStatus.GW_OK;
+                    if (request.supportsCompression) {
+                        answer.compressed = true;
+                        payload = Gzip(payload);
+                    }
+                    Answer(stream, answer, payload);
+                }
+            } catch (Exception) {
+                // the client went away
+            } finally {
+                lock (clients) {
+                    clients.Remove(stream);
+                }
+                client.Close();
+            }
+        }
+
+        void Answer(Stream stream, ServerClientMessageHeader answer, byte[] payload) {
+            answer.timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+            byte[] header = externalizer.GetBytes(answer);
+            byte[] frame = [.. NetworkUtils.intToByteArray(4 + header.Length + payload.Length), .. NetworkUtils.intToByteArray(header.Length), .. header, .. payload];
+            lock (stream) {
+                stream.Write(frame);
+            }
+        }
+
+        static byte[] Gzip(byte[] data) {
+            MemoryStream packed = new MemoryStream();
+            using (GZipStream gzip = new GZipStream(packed, CompressionMode.Compress)) {
+                gzip.Write(data);
+            }
+            return packed.ToArray();
+        }
+    }
+}
