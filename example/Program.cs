@@ -1,6 +1,6 @@
 // The start: does the host's and a game's part. It connects, sends each payload, runs the engine's
 // frames until every answer has come or a fatal error, then disconnects.
-// Run: dotnet run --project example -- HOST PORT [PAYLOAD ...]
+// Run: dotnet run --project example -- [--ssl] HOST PORT [PAYLOAD ...]
 using System;
 using System.Text;
 using System.Threading;
@@ -16,6 +16,10 @@ namespace Example {
         static void Main(string[] args) {
             Program game = new Program();
             NetworkConfiguration config = new NetworkConfiguration();
+            config.useSsl = args[0] == "--ssl";
+            if (config.useSsl) {
+                args = args[1..];
+            }
             config.host = args[0];
             config.port = int.Parse(args[1]);
             config.logger = game;

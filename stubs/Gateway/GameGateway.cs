@@ -2,14 +2,18 @@
 // frames that NetworkCall.PrepareToSend writes, and answers every request, "ping" included, with the
 // request's tokenid, the current timestamp and the request's payload echoed (gzipped when the request
 // supportsCompression). For the tests it can also push, answer once with another GatewayStatus, and
-// not answer at all.
-// Run: dotnet run --project stubs/Gateway -- PORT
+// not answer at all. With "tls" it serves TLS 1.0 with the certificate for localhost beside this file
+// (the client then needs OPENSSL_CONF and SSL_CERT_FILE set as the README says).
+// Run: dotnet run --project stubs/Gateway -- PORT [tls]
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Authentication;
+using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using com.torvinex.network;
 using com.torvinex.network.proto;
@@ -17,6 +21,7 @@ using com.torvinex.network.proto;
 namespace Gateway {
     public class GameGateway {
         TcpListener listener;
+        X509Certificate2 certificate;
         List<Stream> clients = new List<Stream>();
         HeaderExternalizer externalizer = new HeaderExternalizer();
         int pushes;
@@ -28,14 +33,21 @@ namespace Gateway {
         public int redirectPort;
         public bool silent;
 
-        public GameGateway(int port) {
+        // with a certificate it serves TLS 1.0
+        public GameGateway(int port, X509Certificate2 certificate = null) {
             listener = new TcpListener(IPAddress.Loopback, port);
+            this.certificate = certificate;
+        }
+
+        public static X509Certificate2 LoadCertificate() {
+            string folder = AppContext.BaseDirectory;
+            return X509Certificate2.CreateFromPemFile(Path.Combine(folder, "localhost.crt"), Path.Combine(folder, "localhost.key"));
         }
 
         public int Port { get { return ((IPEndPoint)listener.LocalEndpoint).Port; } }
 
         public static void Main(string[] args) {
-            GameGateway gateway = new GameGateway(int.Parse(args[0]));
+            GameGateway gateway = new GameGateway(int.Parse(args[0]), args.Length > 1 && args[1] == "tls" ? LoadCertificate() : null);
             gateway.Start();
             Console.WriteLine("Gateway listening on 127.0.0.1:" + gateway.Port);
             Thread.Sleep(Timeout.Infinite);
@@ -76,6 +88,11 @@ namespace Gateway {
         void Serve(TcpClient client) {
             Stream stream = client.GetStream();
             try {
+                if (certificate != null) {
+                    SslStream secureStream = new SslStream(stream);
+                    secureStream.AuthenticateAsServer(certificate, false, SslProtocols.Tls, false);
+                    stream = secureStream;
+                }
                 lock (clients) {
                     clients.Add(stream);
                 }
