@@ -104,5 +104,21 @@ namespace Tests {
             network.Disconnect();
             raw.Stop();
         }
+
+        [Fact]
+        public void CancelledSentCallIsDroppedOnRetry() {
+            gateway.silent = true;
+            config.responseTimeout = 200;
+            CreateWatched();
+            Connect();
+            INetworkCall call = Send("cancelled after sending");
+            Pump(() => gateway.Requests.Count == 1);
+            call.Cancel();
+            gateway.silent = false;
+            Send("next");
+            Pump(() => recorder.responses.Count == 1 || fatal != null);
+            Assert.Null(fatal);
+            Assert.Equal("next", Text(recorder.responses[0]));
+        }
     }
 }

@@ -25,8 +25,7 @@ namespace Gateway {
         List<Stream> clients = new List<Stream>();
         HeaderExternalizer externalizer = new HeaderExternalizer();
         int pushes;
-
-        public List<ClientServerMessageHeader> Requests = new List<ClientServerMessageHeader>();
+        List<ClientServerMessageHeader> requests = new List<ClientServerMessageHeader>();
         // the status of the next answer only; then GW_OK again
         public GatewayStatus nextStatus;
         public string redirectHost = "";
@@ -42,6 +41,15 @@ namespace Gateway {
         public static X509Certificate2 LoadCertificate() {
             string folder = AppContext.BaseDirectory;
             return X509Certificate2.CreateFromPemFile(Path.Combine(folder, "localhost.crt"), Path.Combine(folder, "localhost.key"));
+        }
+
+        // a copy of the requests read so far
+        public List<ClientServerMessageHeader> Requests {
+            get {
+                lock (requests) {
+                    return new List<ClientServerMessageHeader>(requests);
+                }
+            }
         }
 
         public int Port { get { return ((IPEndPoint)listener.LocalEndpoint).Port; } }
@@ -104,8 +112,8 @@ namespace Gateway {
                     int headerLength = NetworkUtils.byteArrayToInt(body);
                     ClientServerMessageHeader request = externalizer.Parse<ClientServerMessageHeader>(body[4..(4 + headerLength)]);
                     byte[] payload = body[(4 + headerLength)..];
-                    lock (Requests) {
-                        Requests.Add(request);
+                    lock (requests) {
+                        requests.Add(request);
                     }
                     if (silent) {
                         continue;
