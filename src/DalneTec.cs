@@ -192,8 +192,8 @@ namespace com.torvinex.network {
                     error = NetworkErrorType.DISCONNECT;
                 }
 
-                // retries > 0 means we are going to retry and we dont need to send the event yet
-                if (retries > 0) {
+                // retries < retryCount means we are going to retry and we dont need to send the event yet
+                if (retries < Config.retryCount) {
                     yield return new WaitForSeconds(Config.retryWaitTime / 1000f);
                 }
                 while (Paused) {
@@ -329,7 +329,7 @@ namespace com.torvinex.network {
                             CloseForRetry();
                             return true;
                     }
-                    lastReceiveUtcTime = DateTime.Now;
+                    lastReceiveUtcTime = DateTime.UtcNow;
                     var inboundMessage = new InboundMessage(message);
                     if(currentCall != null && currentCall.IsExpectedResponse(message)) {
                         inboundMessage.AssociatedCall = currentCall;

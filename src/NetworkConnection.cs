@@ -134,7 +134,7 @@ namespace com.torvinex.network {
                         if (Logger != null) { Logger.LogNetwork("Connected. Starting SSL stream"); }
                         SslStream secureStream = new SslStream(tcpClient.GetStream(), false, ValidateServerCertificate, null);
                         stream = secureStream;
-                        secureStream.BeginAuthenticateAsClient(host, null, System.Security.Authentication.SslProtocols.Tls, false, streamResult => {
+                        secureStream.BeginAuthenticateAsClient(host, null, System.Security.Authentication.SslProtocols.None, false, streamResult => {
                             try {
                                 secureStream.EndAuthenticateAsClient(streamResult);
                                 if (streamResult.IsCompleted && State == NetworkState.Connecting) {
@@ -170,7 +170,7 @@ namespace com.torvinex.network {
                     BumpLastActivityTime();
                     State = NetworkState.Connected;
                 }
-                ReadMessageHeader();
+                ReadMessageHeader(new byte[FRAME_LENGTH_SIZE], 0);
             } catch (Exception e) {
                 OnError(e);
             }
@@ -182,9 +182,8 @@ namespace com.torvinex.network {
 
         throws Exception if not connected
          */
-        private void ReadMessageHeader() {
-            byte[] buffer = new byte[FRAME_LENGTH_SIZE];
-            stream.BeginRead(buffer, 0, FRAME_LENGTH_SIZE, result => {
+        private void ReadMessageHeader(byte[] buffer, int bytesRead) {
+            stream.BeginRead(buffer, bytesRead, FRAME_LENGTH_SIZE - bytesRead, result => {
                 if (State != NetworkState.Connected) {
                     return;
                 }
@@ -202,6 +201,10 @@ namespace com.torvinex.network {
                     return;
                 }
                 BumpLastActivityTime();
+                if (bytesRead + c < FRAME_LENGTH_SIZE) {
+                    ReadMessageHeader(buffer, bytesRead + c);
+                    return;
+                }
                 int messageSize = NetworkUtils.byteArrayToInt(buffer);
                 if (messageSize < 0) {
                     OnError(new InvalidDataException("Invalid frame length: " + messageSize));
@@ -254,7 +257,7 @@ namespace com.torvinex.network {
                         ReceivedQueue.Enqueue(buffer);
                     }
                     // start reading the next message
-                    ReadMessageHeader();
+                    ReadMessageHeader(new byte[FRAME_LENGTH_SIZE], 0);
                 }
             }, null);
         }

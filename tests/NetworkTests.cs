@@ -99,6 +99,15 @@ namespace Tests {
         }
 
         [Fact]
+        public void ReadsAFrameLengthThatArrivesInPieces() {
+            gateway.splitLength = true;
+            Connect();
+            Send("split");
+            Pump(() => recorder.responses.Count == 1);
+            Assert.Equal("split", Text(recorder.responses[0]));
+        }
+
+        [Fact]
         public void UnpacksCompressedAnswers() {
             config.useCompression = true;
             Connect();

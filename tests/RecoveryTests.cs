@@ -1,5 +1,7 @@
+using System;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Authentication;
 using com.torvinex.network;
 using com.torvinex.network.proto;
 using Gateway;
@@ -9,19 +11,20 @@ namespace Tests {
     public class RecoveryTests : GatewayFixture {
         int closed, reopened;
         NetworkErrorType? fatal;
+        DateTime closedAt;
 
         INetwork CreateWatched() {
             Create();
-            network.OnNetworkCloseForRetry += time => closed++;
+            network.OnNetworkCloseForRetry += time => { closed++; closedAt = time; };
             network.OnNetworkConnectedAfterRetry += time => reopened++;
             network.OnFatalError = error => fatal = error;
             return network;
         }
 
-        [Fact]
-        public void AnswersOverTls() {
+        [Theory, InlineData(SslProtocols.Tls), InlineData(SslProtocols.Tls12 | SslProtocols.Tls13)]
+        public void AnswersOverTls(SslProtocols protocols) {
             gateway.Stop();
-            gateway = new GameGateway(0, GameGateway.LoadCertificate());
+            gateway = new GameGateway(0, GameGateway.LoadCertificate()) { protocols = protocols };
             gateway.Start();
             config.host = "localhost";
             config.port = gateway.Port;
@@ -64,6 +67,8 @@ namespace Tests {
             Send("to 443");
             Pump(() => closed == 2);
             Assert.Equal((443, true), (config.port, config.useSsl));
+            // the time of the answer to "moved"
+            Assert.Equal(DateTimeKind.Utc, closedAt.Kind);
             network.Disconnect();
             second.Stop();
         }

@@ -1,9 +1,10 @@
 // A plain stand-in for the game gateway, which can't be had here. It listens on 127.0.0.1, reads the
 // frames that NetworkCall.PrepareToSend writes, and answers every request, "ping" included, with the
 // request's tokenid, the current timestamp and the request's payload echoed (gzipped when the request
-// supportsCompression). For the tests it can also push, answer once with another GatewayStatus, and
-// not answer at all. With "tls" it serves TLS 1.0 with the certificate for localhost beside this file
-// (the client then needs OPENSSL_CONF and SSL_CERT_FILE set as the README says).
+// supportsCompression). For the tests it can also push, answer once with another GatewayStatus, not
+// answer at all, serve other TLS versions and write each frame's length in two pieces. With "tls" it
+// serves TLS 1.0 with the certificate for localhost beside this file (the client then needs
+// OPENSSL_CONF and SSL_CERT_FILE set as the README says).
 // Run: dotnet run --project stubs/Gateway -- PORT [tls]
 using System;
 using System.Collections.Generic;
@@ -31,8 +32,11 @@ namespace Gateway {
         public string redirectHost = "";
         public int redirectPort;
         public bool silent;
+        public SslProtocols protocols = SslProtocols.Tls;
+        // writes each frame's first two bytes apart from the rest, as TCP may deliver them
+        public bool splitLength;
 
-        // with a certificate it serves TLS 1.0
+        // with a certificate it serves TLS (1.0 unless protocols says otherwise)
         public GameGateway(int port, X509Certificate2 certificate = null) {
             listener = new TcpListener(IPAddress.Loopback, port);
             this.certificate = certificate;
@@ -98,7 +102,7 @@ namespace Gateway {
             try {
                 if (certificate != null) {
                     SslStream secureStream = new SslStream(stream);
-                    secureStream.AuthenticateAsServer(certificate, false, SslProtocols.Tls, false);
+                    secureStream.AuthenticateAsServer(certificate, false, protocols, false);
                     stream = secureStream;
                 }
                 lock (clients) {
@@ -141,6 +145,12 @@ namespace Gateway {
             byte[] header = externalizer.GetBytes(answer);
             byte[] frame = [.. NetworkUtils.intToByteArray(4 + header.Length + payload.Length), .. NetworkUtils.intToByteArray(header.Length), .. header, .. payload];
             lock (stream) {
+                if (splitLength) {
+                    stream.Write(frame[..2]);
+                    stream.Flush();
+                    Thread.Sleep(50);
+                    frame = frame[2..];
+                }
                 stream.Write(frame);
             }
         }
