@@ -21,7 +21,7 @@ namespace com.torvinex.network.proto {
         public string clide = "";
 
 
-        #region Scrawl
+        #region Serialization
         protected override void ReadKey(int _key, ProtoInput _input) {
             switch(_key) {
             case 1:
