@@ -293,8 +293,7 @@ namespace com.torvinex.network {
             header.service = "ping";
             header.tokenid = "ping";
             incrementalID++;
-            NetworkCall call = new NetworkCall(new byte[0], header, null, this, incrementalID);
-            return call;
+            return new NetworkCall(new byte[0], header, null, this, incrementalID);
         }
 
         bool TryHandleReceivingTask() {

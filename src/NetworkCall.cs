@@ -69,8 +69,7 @@ namespace com.torvinex.network {
         private void EnsureTokenName() {
             if (string.IsNullOrEmpty(header.tokenid)) {
                 string prefix = responseListener != null ? responseListener.GetType().FullName : "unknown";
-                DateTime now = DateTime.UtcNow;
-                header.tokenid = prefix + "-" + uid + "-" + now.Ticks;
+                header.tokenid = prefix + "-" + uid + "-" + DateTime.UtcNow.Ticks;
             }
         }
 

@@ -72,7 +72,7 @@ namespace com.torvinex.network.proto {
             if(this.supportsCompression) {
                 _output.Write(6, this.supportsCompression);
             }
-            if((int) this.platform != 0) {
+            if(this.platform != 0) {
                 _output.Write(7, (uint) this.platform);
             }
             if(this.shard != 0) {

@@ -46,7 +46,7 @@ namespace com.torvinex.network.proto
 			case 5:
 				// The value is cast without checking, so numbers outside GatewayStatus pass
 				// through unchanged.
-				this.status = (GatewayStatus)((int)_input.ReadUint());
+				this.status = (GatewayStatus)_input.ReadUint();
 				break;
 			case 6:
 				this.messages = (SystemMessageTO[])_input.ReadObjects(typeof(SystemMessageTO));
